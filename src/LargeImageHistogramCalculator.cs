@@ -96,10 +96,10 @@ namespace Rendario.Applications.Common.ImageAnalysis
                 int numCols = image.Width / bitsSize.Width;
 
                 int step = 0;
-                // The plus one counts the remainder column and row: each row adds one step after
-                // its full blocks, and the last row adds one more. When there is no remainder the
-                // total is never reached, so progress can finish below 100.
-                int totalSteps = (numRows + 1)*(numCols + 1);
+                // The plus one counts the remainder column: each row adds one step after its full
+                // blocks. The bottom strip is a row of steps only when the height leaves one, so
+                // progress ends at 100 either way.
+                int totalSteps = (numRows + (image.Height % bitsSize.Height > 0 ? 1 : 0))*(numCols + 1);
 
                 int curRow = 0;
                 int yOffset = 0;
