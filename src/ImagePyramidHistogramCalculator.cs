@@ -276,17 +276,17 @@ namespace Rendario.Applications.Common.ImageAnalysis
                     }
 
                     //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                    grayValue = Convert.ToUInt16((grayValue - minIntensity) / d * (numBins - 1));
+                    double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
 
-                    // Values above the top of the range give an index past the last bin; they are
-                    // logged and not counted.
-                    if (grayValue < numBins)
+                    // Values outside the range, and any value when the range is empty, have no bin;
+                    // they are logged and not counted.
+                    if (bin >= 0 && bin < numBins)
                     {
-                        bins[grayValue]++;
+                        bins[(int)bin]++;
                     }
                     else
                     {
-                        Log.Write(string.Format("Histogram bin outside of array! {0}", grayValue), LogSeverity.Warning, "Developer2", "ImagePyramidHistogramCalculator");
+                        Log.Write(string.Format("Histogram bin outside of array! {0}", bin), LogSeverity.Warning, "Developer2", "ImagePyramidHistogramCalculator");
                     }
 
                     // The pixel pointer advances by pixel size, but each row restarts from the

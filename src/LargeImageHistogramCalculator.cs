@@ -238,10 +238,13 @@ namespace Rendario.Applications.Common.ImageAnalysis
                         }
 
                         //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                        grayValue = Convert.ToUInt16((grayValue - minIntensity) / d * (numBins - 1));
-                        // Unlike the tile pyramid version, there is no bounds check here, so a
-                        // value above the intensity range throws an index exception.
-                        bins[grayValue]++;
+                        double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
+                        // A value outside the intensity range, and any value when the range is
+                        // empty, has no bin and is not counted.
+                        if (bin >= 0 && bin < numBins)
+                        {
+                            bins[(int)bin]++;
+                        }
                     }
 
                     dataStart += stride;
@@ -275,8 +278,11 @@ namespace Rendario.Applications.Common.ImageAnalysis
                         }
 
                         //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                        grayValue = Convert.ToUInt16((grayValue - minIntensity) / d * (numBins - 1));
-                        bins[grayValue]++;
+                        double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
+                        if (bin >= 0 && bin < numBins)
+                        {
+                            bins[(int)bin]++;
+                        }
                     }
 
                     dataStart += stride;
@@ -288,7 +294,8 @@ namespace Rendario.Applications.Common.ImageAnalysis
                      (imageData.Descriptor.Encoding == RawImage.Encoding.RGB))
             {
                 // Default layout is 4 bytes with red at offset 2 and blue at 0, matching BGRA; BGR
-                // and RGB drop to 3 bytes, and RGB and ARGB read red from offset 0.
+                // and RGB drop to 3 bytes, RGB reads red from offset 0, and ARGB from offset 1,
+                // after its alpha byte.
                 int pixelSize = 4;
                 int distToFirstByte = 2;
                 int distToSecondByte = 1;
@@ -307,9 +314,9 @@ namespace Rendario.Applications.Common.ImageAnalysis
                 }
                 else if (imageData.Descriptor.Encoding == RawImage.Encoding.ARGB)
                 {
-                    distToFirstByte = 0;
-                    distToSecondByte = 1;
-                    distToThirdByte = 2;
+                    distToFirstByte = 1;
+                    distToSecondByte = 2;
+                    distToThirdByte = 3;
                 }
 
                 int width = pixelSize * imageData.Descriptor.Width;
@@ -343,8 +350,11 @@ namespace Rendario.Applications.Common.ImageAnalysis
                         }
 
                         //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                        grayValue = Convert.ToUInt16((grayValue - minIntensity) / d * (numBins - 1));
-                        bins[grayValue]++;
+                        double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
+                        if (bin >= 0 && bin < numBins)
+                        {
+                            bins[(int)bin]++;
+                        }
                     }
 
                     dataStart += stride;

@@ -59,8 +59,9 @@ namespace Rendario.Applications.Common.Utils
         }
 
         /// <summary>
-        /// Removes the jobs for which the condition returns true. The condition runs outside the
-        /// queue's lock, so it may wait for a running job to finish.
+        /// Removes the jobs for which the condition returns true, and returns once none of them is
+        /// running. The condition runs outside the queue's lock, so it may wait for a running job
+        /// to finish.
         /// </summary>
         protected void DequeueJobsByCondition(Func<T, bool> condition)
         {
@@ -74,6 +75,12 @@ namespace Rendario.Applications.Common.Utils
                 if (condition(job))
                 {
                     DequeueJob(job);
+                    // The worker may have taken the job up after the condition looked at it; that
+                    // attempt ends before this returns.
+                    if (job.Running)
+                    {
+                        job.Finished.WaitOne();
+                    }
                 }
             }
         }

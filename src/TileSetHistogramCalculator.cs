@@ -25,6 +25,13 @@ namespace Rendario.Applications.Common.ImageAnalysis
         private readonly object globalLock = new object();
 
         /// <summary>
+        /// Serialises changes to the histogram between the worker thread, which adds tiles, and
+        /// the notifications, which remove tiles and reset; it is never held while waiting for the
+        /// worker.
+        /// </summary>
+        private readonly object histogramLock = new object();
+
+        /// <summary>
         /// histogram
         /// </summary>
         private IHistogram histogram;
@@ -137,7 +144,10 @@ namespace Rendario.Applications.Common.ImageAnalysis
                 // Drops pending tiles for this channel so nothing queued earlier is added after
                 // the reset.
                 Worker.DequeueTiles(channelGuid);
-                histogram.Reset();
+                lock (histogramLock)
+                {
+                    histogram.Reset();
+                }
                 OnHistogramChanged(HistogramChangeReason.Reset);
             }
         }
@@ -299,7 +309,10 @@ namespace Rendario.Applications.Common.ImageAnalysis
 
                 imagePart.Image.CopyPixels(sourceRect, imageBuffer.Buffer, imageBuffer.Size, imageBuffer.Stride);
 
-                AddBitmapBuffer(imageBuffer);
+                lock (histogramLock)
+                {
+                    AddBitmapBuffer(imageBuffer);
+                }
             }
         }
 
@@ -430,15 +443,15 @@ namespace Rendario.Applications.Common.ImageAnalysis
                     }
 
                     //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                    grayValue = Convert.ToUInt16((grayValue - minIntensity) / d * (numBins - 1));
+                    double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
 
-                    if (grayValue < numBins)
+                    if (bin >= 0 && bin < numBins)
                     {
-                        bins[grayValue]++;
+                        bins[(int)bin]++;
                     }
                     else
                     {
-                        Log.Write(string.Format("Histogram bin outside of array! {0}", grayValue), LogSeverity.Warning, "Developer2", "TileSetHistogramCalculator");
+                        Log.Write(string.Format("Histogram bin outside of array! {0}", bin), LogSeverity.Warning, "Developer2", "TileSetHistogramCalculator");
                     }
 
                     pRow += bytesPerPixel;
@@ -471,7 +484,10 @@ namespace Rendario.Applications.Common.ImageAnalysis
 
                 imagePart.Image.CopyPixels(sourceRect, imageBuffer.Buffer, imageBuffer.Size, imageBuffer.Stride);
 
-                RemoveBitmapBuffer(imageBuffer);
+                lock (histogramLock)
+                {
+                    RemoveBitmapBuffer(imageBuffer);
+                }
             }
         }
 

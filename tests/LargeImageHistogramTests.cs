@@ -127,6 +127,36 @@ namespace Rendario.ImageAnalysis.Tests
         }
 
         [Fact]
+        public void ArgbImageSkipsTheAlphaByte()
+        {
+            // Opaque black, then transparent full red: luminance 0 and 76.
+            byte[] pixels = { 255, 0, 0, 0, 0, 255, 0, 0 };
+            Histogram histogram = new Histogram(256, 0, 255);
+
+            Run(new MemoryImage(2, 1, 32, RawImage.Encoding.ARGB, pixels), histogram);
+
+            Assert.Equal(new long[] { 1, 1 }, new[] { histogram.Bins[0], histogram.Bins[76] });
+        }
+
+        [Fact]
+        public void PixelsOutsideTheIntensityRangeAreSkipped()
+        {
+            // 75 is the middle of 50 to 100; 0 and 200 fall outside, and an empty range holds nothing.
+            Histogram histogram = new Histogram(256, 50, 100);
+            Histogram empty = new Histogram(256, 7, 7);
+
+            LargeImageHistogramCalculator calculator = Run(Gray8(3, 1, (x, y) => new[] { 0, 75, 200 }[x]), histogram);
+            LargeImageHistogramCalculator emptyCalculator = Run(Gray8(1, 1, (x, y) => 7), empty);
+
+            Assert.Null(calculator.Exception);
+            Assert.Equal(1, histogram.NumValues);
+            Assert.Equal(1, histogram.Bins[128]);
+            Assert.Equal(new ushort[] { 0, 200 }, new[] { histogram.PixelMin, histogram.PixelMax });
+            Assert.Null(emptyCalculator.Exception);
+            Assert.Equal(0, empty.NumValues);
+        }
+
+        [Fact]
         public void ProgressEndsAtHundredWithoutRemainder()
         {
             LargeImageHistogramCalculator calculator = new LargeImageHistogramCalculator();
