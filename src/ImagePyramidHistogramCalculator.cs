@@ -254,11 +254,11 @@ namespace Rendario.Applications.Common.ImageAnalysis
 
                     if (bytesPerPixel == 1)
                     {
-                        grayValue = (ushort)(*pRow);
+                        grayValue = *pRow;
                     }
                     else if (bytesPerPixel == 2)
                     {
-                        grayValue = (ushort)(*(ushort*)pRow);
+                        grayValue = *(ushort*)pRow;
                     }
                     else
                     {
@@ -328,7 +328,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
                 throw new NotSupportedException(string.Format("PixelFormat {0} is not supported.", pixelFormat));
             }
 
-            return (ushort)Math.Round((Double)(0.299 * (double)red) + (0.587 * (double)green) + (0.114 * (double)blue));
+            return (ushort)Math.Round(0.299 * red + 0.587 * green + 0.114 * blue);
         }
 
         #endregion

@@ -413,11 +413,11 @@ namespace Rendario.Applications.Common.ImageAnalysis
                     switch (bytesPerPixel)
                     {
                         case 1:
-                            grayValue = (ushort) (*pRow);
+                            grayValue = *pRow;
                             break;
 
                         case 2:
-                            grayValue = (ushort) (*(ushort *) pRow);
+                            grayValue = *(ushort *) pRow;
                             break;
 
                         default:
