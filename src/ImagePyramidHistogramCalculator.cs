@@ -155,7 +155,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
         /// </summary>
         private void ProcessImageBuffer(ImageBuffer imageBuffer)
         {
-            int newNumBins = histogram.NumBins;
+            int numBins = histogram.NumBins;
 
             ushort minPixel;
             ushort maxPixel;
@@ -174,7 +174,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
             // The peak bin is recomputed over the whole accumulated histogram, not just this tile,
             // so MaxValue stays the global maximum.
             long newMaxHistogramBin = 0;
-            for (int i = 0; i < newNumBins; i++)
+            for (int i = 0; i < numBins; i++)
             {
                 if (histogram.Bins[i] > newMaxHistogramBin)
                 {
@@ -219,7 +219,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
                     throw new NotSupportedException();
             }
 
-            double d = histogram.MaxPixelIntensity - histogram.MinPixelIntensity;
+            double intensityRange = histogram.MaxPixelIntensity - histogram.MinPixelIntensity;
             double minIntensity = histogram.MinPixelIntensity;
 
             // Starts min and max inverted at the intensity range ends so the first pixel sets
@@ -276,7 +276,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
                     }
 
                     //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                    double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
+                    double bin = Math.Round((grayValue - minIntensity) / intensityRange * (numBins - 1));
 
                     // Values outside the range, and any value when the range is empty, have no bin;
                     // they are logged and not counted.

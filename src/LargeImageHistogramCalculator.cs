@@ -188,7 +188,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
 
             RawImage imageData = srcImage.GetImageData(areaToProcess);
 
-            double d = histogram.MaxPixelIntensity - histogram.MinPixelIntensity;
+            double intensityRange = histogram.MaxPixelIntensity - histogram.MinPixelIntensity;
             ushort minIntensity = histogram.MinPixelIntensity;
             // set the appropriate parameters
             int numBins = histogram.NumBins;
@@ -238,7 +238,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
                         }
 
                         //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                        double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
+                        double bin = Math.Round((grayValue - minIntensity) / intensityRange * (numBins - 1));
                         // A value outside the intensity range, and any value when the range is
                         // empty, has no bin and is not counted.
                         if (bin >= 0 && bin < numBins)
@@ -278,7 +278,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
                         }
 
                         //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                        double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
+                        double bin = Math.Round((grayValue - minIntensity) / intensityRange * (numBins - 1));
                         if (bin >= 0 && bin < numBins)
                         {
                             bins[(int)bin]++;
@@ -297,9 +297,9 @@ namespace Rendario.Applications.Common.ImageAnalysis
                 // and RGB drop to 3 bytes, RGB reads red from offset 0, and ARGB from offset 1,
                 // after its alpha byte.
                 int pixelSize = 4;
-                int distToFirstByte = 2;
-                int distToSecondByte = 1;
-                int distToThirdByte = 0;
+                int redOffset = 2;
+                int greenOffset = 1;
+                int blueOffset = 0;
 
                 if (imageData.Descriptor.Encoding == RawImage.Encoding.BGR)
                 {
@@ -308,15 +308,15 @@ namespace Rendario.Applications.Common.ImageAnalysis
                 else if (imageData.Descriptor.Encoding == RawImage.Encoding.RGB)
                 {
                     pixelSize = 3;
-                    distToFirstByte = 0;
-                    distToSecondByte = 1;
-                    distToThirdByte = 2;
+                    redOffset = 0;
+                    greenOffset = 1;
+                    blueOffset = 2;
                 }
                 else if (imageData.Descriptor.Encoding == RawImage.Encoding.ARGB)
                 {
-                    distToFirstByte = 1;
-                    distToSecondByte = 2;
-                    distToThirdByte = 3;
+                    redOffset = 1;
+                    greenOffset = 2;
+                    blueOffset = 3;
                 }
 
                 int width = pixelSize * imageData.Descriptor.Width;
@@ -331,9 +331,9 @@ namespace Rendario.Applications.Common.ImageAnalysis
 
                     for (int pixInRow = 0; pixInRow < width; pixInRow += pixelSize)
                     {
-                        byte red = data[pixInRow + distToFirstByte];
-                        byte green = data[pixInRow + distToSecondByte];
-                        byte blue = data[pixInRow + distToThirdByte];
+                        byte red = data[pixInRow + redOffset];
+                        byte green = data[pixInRow + greenOffset];
+                        byte blue = data[pixInRow + blueOffset];
 
                         // Weighted luminance is truncated to a byte, not rounded, which differs
                         // from the pyramid calculator.
@@ -350,7 +350,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
                         }
 
                         //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                        double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
+                        double bin = Math.Round((grayValue - minIntensity) / intensityRange * (numBins - 1));
                         if (bin >= 0 && bin < numBins)
                         {
                             bins[(int)bin]++;

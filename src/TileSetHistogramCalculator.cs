@@ -71,27 +71,27 @@ namespace Rendario.Applications.Common.ImageAnalysis
             // unsubscribe has replaced the delegate in between.
             add
             {
-                EventHandler<HistogramChangeEventArgs> historyChanged = this.histogramChanged;
+                EventHandler<HistogramChangeEventArgs> handler = this.histogramChanged;
                 EventHandler<HistogramChangeEventArgs> comparand;
                 // Use atomic operations to swap in the new event handler
                 do
                 {
-                    comparand = historyChanged;
-                    historyChanged = System.Threading.Interlocked.CompareExchange<EventHandler<HistogramChangeEventArgs>>(
+                    comparand = handler;
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<HistogramChangeEventArgs>>(
                                               ref this.histogramChanged, comparand + value, comparand);
-                } while (historyChanged != comparand);
+                } while (handler != comparand);
             }
             remove
             {
-                EventHandler<HistogramChangeEventArgs> historyChanged = this.histogramChanged;
+                EventHandler<HistogramChangeEventArgs> handler = this.histogramChanged;
                 EventHandler<HistogramChangeEventArgs> comparand;
                 // Use atomic operations to swap in the new event handler
                 do
                 {
-                    comparand = historyChanged;
-                    historyChanged = System.Threading.Interlocked.CompareExchange<EventHandler<HistogramChangeEventArgs>>(
+                    comparand = handler;
+                    handler = System.Threading.Interlocked.CompareExchange<EventHandler<HistogramChangeEventArgs>>(
                                               ref this.histogramChanged, comparand - value, comparand);
-                } while (historyChanged != comparand);
+                } while (handler != comparand);
             }
         }
 
@@ -321,7 +321,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
         /// </summary>
         private void AddBitmapBuffer(ImageBuffer bitmapBuffer)
         {
-            int newNumBins = histogram.NumBins;
+            int numBins = histogram.NumBins;
 
             ushort minPixel;
             ushort maxPixel;
@@ -336,7 +336,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
             }
 
             long newMaxHistogramBin = 0;
-            for (int i = 0; i < newNumBins; i++)
+            for (int i = 0; i < numBins; i++)
             {
                 if (histogram.Bins[i] > newMaxHistogramBin)
                 {
@@ -383,7 +383,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
                 redcoef = tmp;
             }
 
-            double d = maxIntensity - minIntensity;
+            double intensityRange = maxIntensity - minIntensity;
 
             minPixel = maxIntensity;
             maxPixel = minIntensity;
@@ -443,7 +443,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
                     }
 
                     //NOTE YOU HAVE TO SHIFT DOWN BY 1
-                    double bin = Math.Round((grayValue - minIntensity) / d * (numBins - 1));
+                    double bin = Math.Round((grayValue - minIntensity) / intensityRange * (numBins - 1));
 
                     if (bin >= 0 && bin < numBins)
                     {
@@ -497,7 +497,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
         /// </summary>
         private void RemoveBitmapBuffer(ImageBuffer bitmapBuffer)
         {
-            int newNumBins = histogram.NumBins;
+            int numBins = histogram.NumBins;
 
             ushort minPixel;
             ushort maxPixel;
@@ -516,7 +516,7 @@ namespace Rendario.Applications.Common.ImageAnalysis
             // PixelMin and PixelMax are not narrowed on removal, since the remaining files'
             // extremes are not known here.
             long newMaxHistogramBin = 0;
-            for (int i = 0; i < newNumBins; i++)
+            for (int i = 0; i < numBins; i++)
             {
                 if (histogram.Bins[i] > newMaxHistogramBin)
                 {
